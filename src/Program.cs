@@ -16,7 +16,7 @@ namespace heysnarl
         /// expects in lParam.
         /// </summary>
         [StructLayout(LayoutKind.Sequential)]
-        struct COPYDATASTRUCTL
+        struct COPYDATASTRUCT
         {
             public IntPtr dwData;
             public int cbData;
@@ -40,7 +40,7 @@ namespace heysnarl
         static extern IntPtr FindWindow(string strClassName, string nptWindowName);
         
         [DllImport("User32.dll")]
-        static extern Int32 SendMessage(IntPtr hWnd, Int32 Msg, Int32 wParam, ref COPYDATASTRUCTL lParam);
+        static extern Int32 SendMessage(IntPtr hWnd, Int32 Msg, Int32 wParam, ref COPYDATASTRUCT lParam);
 
         static int Main(string[] args)
         {
@@ -113,7 +113,7 @@ namespace heysnarl
             // marshall string to unmanaged memory
             byte[] utf8Request = Encoding.UTF8.GetBytes(request.ToString());   // utf-8           
             
-            COPYDATASTRUCTL cds;
+            COPYDATASTRUCT cds;
             cds.dwData = SNARL_MESSAGE_ID;
             // cbData is the byte count of the UTF-8 form with no trailing zero, so "é" counts as
             // 2.

@@ -8,7 +8,7 @@
 #include <sys/un.h>
 #include <unistd.h>
 
-// Laid out as COPYDATASTRUCTL in Program.cs.
+// Laid out as COPYDATASTRUCT in Program.cs.
 typedef struct
 {
     intptr_t dwData;
