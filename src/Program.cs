@@ -37,7 +37,7 @@ namespace heysnarl
         static bool unabridgedMode = false;
 
         [DllImport("user32.dll")]
-        static extern IntPtr FindWindow(string strClassName, string nptWindowName);
+        static extern IntPtr FindWindow(string strClassName, string strWindowName);
         
         [DllImport("User32.dll")]
         static extern Int32 SendMessage(IntPtr hWnd, Int32 Msg, Int32 wParam, ref COPYDATASTRUCT lParam);

@@ -17,11 +17,11 @@ typedef struct
 } COPYDATASTRUCT;
 
 // The class name is not looked at: the title alone names the window.
-intptr_t FindWindow(const char *strClassName, const char *nptWindowName)
+intptr_t FindWindow(const char *strClassName, const char *strWindowName)
 {
     const char *folder = getenv("USER32_WINDOWS");
     struct sockaddr_un address = { .sun_family = AF_UNIX };
-    snprintf(address.sun_path, sizeof address.sun_path, "%s/%s", folder ? folder : "/tmp", nptWindowName);
+    snprintf(address.sun_path, sizeof address.sun_path, "%s/%s", folder ? folder : "/tmp", strWindowName);
 
     int window = socket(AF_UNIX, SOCK_STREAM, 0);
     if (connect(window, (struct sockaddr *)&address, sizeof address) == 0)
