@@ -64,7 +64,7 @@ namespace heysnarl
             // "-q" still goes out as the request. Unknown options are ignored.
             if (args.Length > 1)
             {
-                List<string> options = args.ToList<string>();
+                List<string> options = args.ToList();
                 options.RemoveAt(options.Count - 1);
                 quietMode = options.Contains("-q");
                 unabridgedMode = options.Contains("-r") || options.Contains("-x");
@@ -111,7 +111,7 @@ namespace heysnarl
                 Console.WriteLine("Snarl found");
 
             // marshall string to unmanaged memory
-            byte[] utf8Request = Encoding.UTF8.GetBytes(request.ToString());   // utf-8           
+            byte[] utf8Request = Encoding.UTF8.GetBytes(request);   // utf-8           
             
             COPYDATASTRUCT cds;
             cds.dwData = SNARL_MESSAGE_ID;
