@@ -98,8 +98,7 @@ namespace heysnarl
 
         private static int send(string request)
         {
-            IntPtr hWnd = IntPtr.Zero;
-            hWnd = FindWindow("w>Snarl", "Snarl");
+            IntPtr hWnd = FindWindow("w>Snarl", "Snarl");
             // -201 is returned when no window matches; it prints "Snarl not running" even with -q.
             if (hWnd == IntPtr.Zero)
             {
